@@ -4,6 +4,7 @@
  * read and capture, which must show a steady stamp and an identical digest. The result is the
  * latest capture with the digest as lowercase hex.
  */
+using IxvoVikNode.Models;
 namespace IxvoVikNode.Services;
 
 internal static class StorageHashStability
