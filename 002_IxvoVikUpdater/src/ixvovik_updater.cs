@@ -36,7 +36,7 @@ public sealed class UpdateInstallRunner
         versionOf = readVersion ?? (path => AssemblyName.GetAssemblyName(path).Version?.ToString());
     }
 
-    private static System.Version Normalized(string? value)
+    internal static System.Version Normalized(string? value)
     {
         if (!System.Version.TryParse(value, out var parsed)) throw new InvalidDataException("The node package has no valid version.");
         return new System.Version(parsed.Major, parsed.Minor, Math.Max(0, parsed.Build), Math.Max(0, parsed.Revision));
