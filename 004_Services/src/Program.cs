@@ -17,7 +17,7 @@ internal class Program
             key = Convert.FromBase64String(kd.RootElement.GetProperty("key").GetString()!);
             scope = kd.RootElement.GetProperty("scope").GetString()!;
         }
-        var backup = Path.GetFullPath(args[1]); var outputRoot = Path.GetFullPath(args[2]);
+        var backup = Path.TrimEndingDirectorySeparator(Path.GetFullPath(args[1])); var outputRoot = Path.TrimEndingDirectorySeparator(Path.GetFullPath(args[2]));
         Directory.CreateDirectory(outputRoot);
         for (var current = new DirectoryInfo(outputRoot); current != null; current = current.Parent)
             if (current.Exists && current.Attributes.HasFlag(FileAttributes.ReparsePoint)) throw new InvalidDataException("Restore folders cannot contain symbolic links.");

@@ -30,7 +30,7 @@ public sealed class PhotoBackupRecoveryTests : IDisposable
         Assert.True(code == 0, output);
     }
 
-    private (int Code, string Output) Restore(bool plain) => Run("PhotoBackupRecovery", plain ? "--plain" : Key, Backup, Restored);
+    private (int Code, string Output) Restore(bool plain, string? restored = null) => Run("PhotoBackupRecovery", plain ? "--plain" : Key, Backup, restored ?? Restored);
 
     private static byte[] Bytes(string folder, string relative) => File.ReadAllBytes(Path.Combine(folder, relative));
 
@@ -47,6 +47,17 @@ public sealed class PhotoBackupRecoveryTests : IDisposable
         Assert.Equal(Bytes(Photos, "2026/beach.jpg"), Bytes(Restored, "2026/beach.jpg"));
         Assert.Equal(Bytes(Photos, "notes.txt"), Bytes(Restored, "notes.txt"));
         Assert.False(File.Exists(Path.Combine(Restored, ".DS_Store")));
+    }
+
+    [Fact]
+    public void RestoreFolderWithTrailingSeparatorIsRestored()
+    {
+        BackUp(false);
+        var (code, output) = Restore(false, Restored + Path.DirectorySeparatorChar);
+        Assert.True(code == 0, output);
+        Assert.Equal(Bytes(Photos, "notes.txt"), Bytes(Restored, "notes.txt"));
+        (code, output) = Run("PhotoBackupRecovery", Key, Backup + Path.DirectorySeparatorChar, Path.Combine(Backup, "restored"));
+        Assert.Contains("Restore outside the backup folder.", output);
     }
 
     [Fact]
