@@ -14,7 +14,7 @@ namespace IxvoVikUpdater;
 public sealed class UpdateFiles
 {
     private readonly string target, backup;
-    private UpdateFiles(string t,string b) { target=t; backup=b; }
+    private UpdateFiles(string target,string backup) { this.target=target; this.backup=backup; }
     public static UpdateFiles Prepare(string stage,string target,string backup) {
         stage=Full(stage); target=Full(target); backup=Full(backup);
         var paths=new[] { stage,target,backup };
@@ -34,7 +34,7 @@ public sealed class UpdateFiles
         if(!files.Any(file=>Path.GetFileName(file)=="IxvoVikNode.exe"
             ||Path.GetFileName(file)=="IxvoVikNode"
             ||Path.GetFileName(file)=="IxvoVikNode.dll")) throw new IOException("Stage has no node executable.");
-        DeleteReparse(backup); Directory.CreateDirectory(backup);
+        RejectReparsePoints(backup); Directory.CreateDirectory(backup);
         Copy(old,target,backup,false);
         // The receipt sits beside the backup folder, so it is never hashed as a backup file.
         // Writing to a temporary file and then moving it means the receipt exists only once every
@@ -85,7 +85,7 @@ public sealed class UpdateFiles
             // A settings file is skipped only when it already exists at the destination, so new
             // settings files are still copied. Only Apply passes true here.
             if(keepSettings&&Path.GetFileName(relative).StartsWith("appsettings",StringComparison.OrdinalIgnoreCase)&&File.Exists(output)) continue;
-            DeleteReparse(output);
+            RejectReparsePoints(output);
             Directory.CreateDirectory(Path.GetDirectoryName(output)!);
             File.Copy(file,output,true);
             // The copy takes on the source file's Unix mode.
@@ -96,18 +96,18 @@ public sealed class UpdateFiles
     /// The trailing separator is trimmed before the root test: "/" becomes empty and "C:\" becomes
     /// "C:", which equals its trimmed root, so both are rejected.
     /// </summary>
-    private static string Full(string path){var full=Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar);if(full.Length==0||full==Path.GetPathRoot(full)?.TrimEnd(Path.DirectorySeparatorChar))throw new IOException("A drive root is not an update directory.");DeleteReparse(full);return full;}
+    private static string Full(string path){var full=Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar);if(full.Length==0||full==Path.GetPathRoot(full)?.TrimEnd(Path.DirectorySeparatorChar))throw new IOException("A drive root is not an update directory.");RejectReparsePoints(full);return full;}
     private static bool Overlaps(string a,string b) => a.Equals(b,OperatingSystem.IsWindows()?StringComparison.OrdinalIgnoreCase:StringComparison.Ordinal)
         || a.StartsWith(b+Path.DirectorySeparatorChar,OperatingSystem.IsWindows()?StringComparison.OrdinalIgnoreCase:StringComparison.Ordinal);
     /// <summary>
     /// Walks from the path up through every parent and throws on the first existing reparse point.
     /// Nodes that do not exist yet, such as a new backup folder, are skipped.
     /// </summary>
-    private static void DeleteReparse(string path){for(var node=new DirectoryInfo(path);node!=null;node=node.Parent){if((Directory.Exists(node.FullName)||File.Exists(node.FullName))&&(File.GetAttributes(node.FullName)&FileAttributes.ReparsePoint)!=0)throw new IOException("Linked update paths are not supported.");}}
+    private static void RejectReparsePoints(string path){for(var node=new DirectoryInfo(path);node!=null;node=node.Parent){if((Directory.Exists(node.FullName)||File.Exists(node.FullName))&&(File.GetAttributes(node.FullName)&FileAttributes.ReparsePoint)!=0)throw new IOException("Linked update paths are not supported.");}}
     /// <summary>
     /// An iterative depth-first walk that throws on any linked entry instead of following it. It
     /// returns full paths of files only, not directories.
     /// </summary>
-    private static string[] Files(string path){DeleteReparse(path);var values=new List<string>();var dirs=new Stack<string>();dirs.Push(path);while(dirs.Count>0)foreach(var item in Directory.EnumerateFileSystemEntries(dirs.Pop())){var attributes=File.GetAttributes(item);if((attributes&FileAttributes.ReparsePoint)!=0)throw new IOException("Linked update entries are not supported.");if((attributes&FileAttributes.Directory)!=0)dirs.Push(item);else values.Add(item);}return values.ToArray();}
+    private static string[] Files(string path){RejectReparsePoints(path);var values=new List<string>();var dirs=new Stack<string>();dirs.Push(path);while(dirs.Count>0)foreach(var item in Directory.EnumerateFileSystemEntries(dirs.Pop())){var attributes=File.GetAttributes(item);if((attributes&FileAttributes.ReparsePoint)!=0)throw new IOException("Linked update entries are not supported.");if((attributes&FileAttributes.Directory)!=0)dirs.Push(item);else values.Add(item);}return values.ToArray();}
     private string Relative(string path)=>Path.GetRelativePath(backup,path);
 }
