@@ -28,7 +28,7 @@ internal static class StorageHashStability
         if (before.LastWriteTimeUtc != after.LastWriteTimeUtc)
         {
             phase("HashRead");
-            var analyzed = await read();
+            var confirmedDigest = await read();
             phase("HashMetadataAfter");
             var confirmed = capture();
             phase("HashStamp");
@@ -37,10 +37,10 @@ internal static class StorageHashStability
             if (after.LastWriteTimeUtc != confirmed.LastWriteTimeUtc)
                 throw StorageStampChange(after, confirmed, "The file changed write time during verification.");
             // This returns false for digests of differing length as well as differing bytes.
-            if (!System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(digest, analyzed))
+            if (!System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(digest, confirmedDigest))
                 throw StorageStampChange(before, confirmed, "The file changed during verification.");
             after = confirmed;
-            digest = analyzed;
+            digest = confirmedDigest;
         }
         return after with { Sha256 = Convert.ToHexStringLower(digest) };
     }
