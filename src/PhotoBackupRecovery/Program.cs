@@ -12,10 +12,10 @@ internal class Program
         var plain = args[0] == "--plain"; var key = Array.Empty<byte>(); var scope = "";
         if (!plain)
         {
-            using var kd = System.Text.Json.JsonDocument.Parse(await File.ReadAllTextAsync(args[0]));
-            if (kd.RootElement.GetProperty("format").GetString() != "IxvoVik.PhotoRecovery.v1") throw new InvalidDataException("Unknown recovery key format.");
-            key = Convert.FromBase64String(kd.RootElement.GetProperty("key").GetString()!);
-            scope = kd.RootElement.GetProperty("scope").GetString()!;
+            using var keyDocument = System.Text.Json.JsonDocument.Parse(await File.ReadAllTextAsync(args[0]));
+            if (keyDocument.RootElement.GetProperty("format").GetString() != "IxvoVik.PhotoRecovery.v1") throw new InvalidDataException("Unknown recovery key format.");
+            key = Convert.FromBase64String(keyDocument.RootElement.GetProperty("key").GetString()!);
+            scope = keyDocument.RootElement.GetProperty("scope").GetString()!;
         }
         var backup = Path.TrimEndingDirectorySeparator(Path.GetFullPath(args[1])); var outputRoot = Path.TrimEndingDirectorySeparator(Path.GetFullPath(args[2]));
         Directory.CreateDirectory(outputRoot);
@@ -25,15 +25,15 @@ internal class Program
         var count = 0;
         try
         {
-            foreach (var encryptedPath in Directory.EnumerateFiles(backup, "*.original", new EnumerationOptions { RecurseSubdirectories = true, AttributesToSkip = FileAttributes.ReparsePoint }))
+            foreach (var backupFile in Directory.EnumerateFiles(backup, "*.original", new EnumerationOptions { RecurseSubdirectories = true, AttributesToSkip = FileAttributes.ReparsePoint }))
             {
                 // Skips files whose relative path has no folder named exactly like the scope,
                 // unless the backup folder or its parent carries that name; the folder match is
                 // case-sensitive. Plain mode never filters.
-                if (!plain && !Path.GetRelativePath(backup, encryptedPath).Split(Path.DirectorySeparatorChar).Contains(scope) && Path.GetFileName(backup) != scope && Path.GetFileName(Path.GetDirectoryName(backup)) != scope) continue;
+                if (!plain && !Path.GetRelativePath(backup, backupFile).Split(Path.DirectorySeparatorChar).Contains(scope) && Path.GetFileName(backup) != scope && Path.GetFileName(Path.GetDirectoryName(backup)) != scope) continue;
                 if (plain)
                 {
-                    using var probe = File.OpenRead(encryptedPath); var header = new byte[8];
+                    using var probe = File.OpenRead(backupFile); var header = new byte[8];
                     // In plain mode a file starting with the eight-byte "MKPHOTO1" header is
                     // skipped, so encrypted files are never copied out as if they were plain.
                     if (probe.Read(header) == 8 && header.AsSpan().SequenceEqual("MKPHOTO1"u8)) continue;
@@ -45,7 +45,7 @@ internal class Program
                 try
                 {
                     IxvoVikNode.Services.EncryptedPhotoMetadata metadata;
-                    await using (var source = File.OpenRead(encryptedPath))
+                    await using (var source = File.OpenRead(backupFile))
                     await using (var output = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None))
                         metadata = plain ? await IxvoVikNode.Services.PlainFileBackup.Verify(source, null, CancellationToken.None, output) : await IxvoVikNode.Services.PhotoBackupCipher.Verify(source, key, scope, null, CancellationToken.None, output);
                     var relative = metadata.RelativePath.Replace('\\', '/');
